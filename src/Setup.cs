@@ -56,7 +56,7 @@ static class Setup {
         }
 
         if (!silent) {
-            Application.Run(new InstallForm());
+            Application.Run(new InstallForm(customDir ?? DefaultDir()));
         } else {
             // Silent mode always creates the desktop shortcut and reports progress nowhere. Any
             // failure ends with exit code 1.
@@ -121,8 +121,8 @@ static class Setup {
 
     // Shortcuts through WScript.Shell (COM), no NuGet/C# dependency needed.
     public static void CreateShortcut(string lnk, string target, string workDir, string description) {
-        Type t = Type.GetTypeFromProgID("WScript.Shell");
-        object sh = Activator.CreateInstance(t);
+        object sh = Microsoft.VisualBasic.Interaction.CreateObject("WScript.Shell");
+        Type t = sh.GetType();
         // Late-bound COM calls through InvokeMember, so no interop assembly is referenced.
         object sc = t.InvokeMember("CreateShortcut", BindingFlags.InvokeMethod, null, sh, new object[] { lnk });
         Type st = sc.GetType();
@@ -157,7 +157,7 @@ class InstallForm : Form {
     bool done;
     string installedDir;
 
-    public InstallForm() {
+    public InstallForm(string dir) {
         Text = "Installation de DevLauncher " + Setup.Version;
         FormBorderStyle = FormBorderStyle.FixedDialog; MaximizeBox = false; StartPosition = FormStartPosition.CenterScreen;
         ClientSize = new Size(560, 380); Font = new Font("Segoe UI", 9.5f); BackColor = Color.White;
@@ -185,7 +185,7 @@ class InstallForm : Form {
         // Body - wizard page (destination + options) and the installing/done feature tour
         body = new Panel { Location = new Point(0, 92), Size = new Size(560, 230) };
         Label dirLabel = new Label { Text = "Dossier d'installation :", AutoSize = true, Location = new Point(24, 22) };
-        dirBox = new TextBox { Text = Setup.DefaultDir(), Location = new Point(27, 46), Width = 405 };
+        dirBox = new TextBox { Text = dir, Location = new Point(27, 46), Width = 405 };
         browseBtn = new Button { Text = "Parcourir...", Location = new Point(440, 44), Width = 92, Height = 27 };
         browseBtn.Click += delegate {
             using (FolderBrowserDialog f = new FolderBrowserDialog { Description = "Choisis le dossier d'installation" })
