@@ -118,7 +118,6 @@ public class SetupTests {
     [Fact]
     public void WizardInstallsThenOpensTheApp() {
         string dir = NewDir();
-        Directory.CreateDirectory(Path.GetDirectoryName(Setup.DesktopLink()));
         File.WriteAllText(Setup.DesktopLink(), "old");
         bool tourShown = false;
         string slide = null;
