@@ -121,8 +121,7 @@ public class SetupTests {
         File.WriteAllText(Setup.DesktopLink(), "old");
         bool tourShown = false;
         string slide = null;
-        InstallForm form = new InstallForm(Setup.DefaultDir());
-        Drive(() => Application.Run(form),
+        Drive(() => Application.Run(new InstallForm(Setup.DefaultDir())),
             f => { Field<TextBox>(f, "dirBox").Text = dir; Field<CheckBox>(f, "desktopBox").Checked = false; return true; },
             Click("installBtn"),
             f => { tourShown |= Field<FeatureTour>(f, "tour").Visible; return Field<bool>(f, "done"); },
