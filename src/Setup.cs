@@ -280,7 +280,7 @@ class InstallForm : Form {
         BeginInvoke((MethodInvoker)delegate { statusLbl.Text = text; progress.Value = Math.Max(0, Math.Min(100, percent)); });
     }
 
-    public static void DoInstall(string dir, bool desktop, Action<string, int> Report) {
+    public static void DoInstall(string dir, bool desktop, Action<string, int> report) {
         // Must run first: a running DevLauncher.exe keeps its files locked, and the deletes and
         // overwrites below would then fail.
         Setup.StopRunningApp();
@@ -294,7 +294,7 @@ class InstallForm : Form {
             if (Directory.Exists(p)) Directory.Delete(p, true);   // clean previous version (upgrade safe)
         }
 
-        Report("Copie des fichiers...", 5);
+        report("Copie des fichiers...", 5);
         using (Stream zip = Assembly.GetExecutingAssembly().GetManifestResourceStream("payload.zip"))
         using (ZipArchive archive = new ZipArchive(zip, ZipArchiveMode.Read)) {
             int done = 0, total = archive.Entries.Count;
@@ -309,11 +309,11 @@ class InstallForm : Form {
                 // Extraction fills 5 to 85 percent. With 80 entries, the 40th reports 5 + 40*80/80
                 // = 45. Multiplying before dividing keeps integer precision, and Math.Max keeps an
                 // empty archive from dividing by zero.
-                done++; Report("Copie des fichiers... " + entry.Name, 5 + (done * 80 / Math.Max(1, total)));
+                done++; report("Copie des fichiers... " + entry.Name, 5 + (done * 80 / Math.Max(1, total)));
             }
         }
 
-        Report("Création des raccourcis...", 88);
+        report("Création des raccourcis...", 88);
         string exe = Path.Combine(dir, "DevLauncher.exe");
         Directory.CreateDirectory(Setup.StartMenuDir());
         Setup.CreateShortcut(Path.Combine(Setup.StartMenuDir(), Setup.AppName + ".lnk"), exe, dir, "Lancer tes projets de d\u00e9veloppement");
@@ -322,7 +322,7 @@ class InstallForm : Form {
         if (desktop) Setup.CreateShortcut(Setup.DesktopLink(), exe, dir, "Lancer tes projets de d\u00e9veloppement");
         else if (File.Exists(Setup.DesktopLink())) File.Delete(Setup.DesktopLink());
 
-        Report("Enregistrement dans Windows...", 95);
+        report("Enregistrement dans Windows...", 95);
         using (RegistryKey key = Registry.CurrentUser.CreateSubKey(Setup.UninstallKey)) {
             key.SetValue("DisplayName", Setup.AppName);
             key.SetValue("DisplayVersion", Setup.Version);
@@ -344,7 +344,7 @@ class InstallForm : Form {
             // Windows expects InstallDate as yyyyMMdd.
             key.SetValue("InstallDate", DateTime.Now.ToString("yyyyMMdd"));
         }
-        Report("Terminé", 100);
+        report("Terminé", 100);
     }
 
     void Installed(string dir, string error) {
