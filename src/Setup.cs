@@ -200,7 +200,7 @@ class InstallForm : Form {
         // The link range is located by searching the text, so the label text and this string must
         // contain the same domain.
         credit.LinkArea = new LinkArea(credit.Text.IndexOf("devlauncher-vendor.example"), "devlauncher-vendor.example".Length);
-        credit.LinkClicked += delegate { try { Process.Start("https://devlauncher-vendor.example"); } catch (Exception) { } };
+        credit.LinkClicked += delegate { try { Process.Start(Setup.Website); } catch (Exception) { } };
         // launchBox is left out because it is hidden and reshown separately, at a new position
         // after success.
         formControls = new Control[] { dirLabel, dirBox, browseBtn, desktopBox, infoLbl };
