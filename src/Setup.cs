@@ -316,10 +316,10 @@ class InstallForm : Form {
         report("Création des raccourcis...", 88);
         string exe = Path.Combine(dir, "DevLauncher.exe");
         Directory.CreateDirectory(Setup.StartMenuDir());
-        Setup.CreateShortcut(Path.Combine(Setup.StartMenuDir(), Setup.AppName + ".lnk"), exe, dir, "Lancer tes projets de d\u00e9veloppement");
+        Setup.CreateShortcut(Path.Combine(Setup.StartMenuDir(), Setup.AppName + ".lnk"), exe, dir, "Lancer tes projets de développement");
         string guide = Path.Combine(dir, "Guide-DevLauncher.html");
         if (File.Exists(guide)) Setup.CreateShortcut(Path.Combine(Setup.StartMenuDir(), "Guide d'utilisation.lnk"), guide, dir, "Guide d'utilisation de DevLauncher");
-        if (desktop) Setup.CreateShortcut(Setup.DesktopLink(), exe, dir, "Lancer tes projets de d\u00e9veloppement");
+        if (desktop) Setup.CreateShortcut(Setup.DesktopLink(), exe, dir, "Lancer tes projets de développement");
         else if (File.Exists(Setup.DesktopLink())) File.Delete(Setup.DesktopLink());
 
         report("Enregistrement dans Windows...", 95);
